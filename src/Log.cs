@@ -6,7 +6,7 @@ public static class Log
     {
         if (error.Length == 0)
             Errors(val);
-        else Errors(val, error);
+        else { Errors(val); Errors(error); }
     }
 
     public static void Errors(params object[] error)
@@ -20,7 +20,7 @@ public static class Log
     {
         if (error.Length == 0)
             Debugs(val);
-        else Debugs(val, error);
+        else { Debugs(val); Debugs(error); }
     }
 
     public static void Debugs(params object[] v)
@@ -34,7 +34,7 @@ public static class Log
     {
         if (error.Length == 0)
             Warnings(val);
-        else Warnings(val, error);
+        else { Warnings(val); Warnings(error); }
     }
 
     public static void Warnings(params object[] v)

@@ -95,7 +95,7 @@ public static class PlayerCache
         if (thisType == typeFloatArray)
             return (T) (object) decode.Data.ToString().DecodeJson<float[]>();
         if (thisType == typeBytesArray)
-            return (T) (object) decode.Data.ToString().DecodeJson<byte[]>();
+            return (T) (object) Convert.FromBase64String(decode.Data.ToString());
         return default;
     }
 }
