@@ -71,9 +71,8 @@ static class Program
         Console.WriteLine($"fly text: the next line reuses it: {fly.parent.childCount == 1 && text.text == "-7"}");
 
         var server = new GameServer("127.0.0.1", 0);
-        TcpNet tcp = null;
         var connected = false;
-        tcp = TcpNet.NewInstance("127.0.0.1", server.Port, new GameObject("network").transform, () => connected = true);
+        var tcp = TcpNet.NewInstance("127.0.0.1", server.Port, new GameObject("network").transform, () => connected = true);
         var dropped = false;
         tcp.OnDisconnected(() => dropped = true);
         string reply = null;
