@@ -36,7 +36,7 @@ static class Program
             Console.WriteLine($"task: round {++rounds} at {Time.realtimeSinceStartup:F2} s");
             if (rounds == 3) task.Cancel();
         });
-        TaskHelper.escapeAction = () => Console.WriteLine("task: Escape held");
+        TaskHelper.escapeAction = () => Console.WriteLine("task: Escape pressed");
         StandIn.Step(10);
         StandIn.HoldKey(KeyCode.Escape, true);
         StandIn.Step();

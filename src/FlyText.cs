@@ -16,6 +16,8 @@ public class FlyText : MonoBehaviour
     private Text GetHitText()
     {
         if (textPool == null || parent == null) return null;
+        while (textPool.Count > 0 && textPool.Peek() == null)
+            textPool.Dequeue();
         if (textPool.Count > 0)
         {
             var curText = textPool.Dequeue();

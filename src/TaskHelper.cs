@@ -12,6 +12,7 @@ public class TaskHelper : MonoBehaviour
 
     public AudioSource GetAudioSource()
     {
+        sourceList.RemoveAll(source => source == null);
         var count = sourceList.Count;
         for (int i = 0; i < count; i++)
         {
@@ -156,7 +157,7 @@ public class TaskHelper : MonoBehaviour
             }
         }
 
-        if (Input.GetKey(KeyCode.Escape))
+        if (Input.GetKeyDown(KeyCode.Escape))
         {
             escapeAction?.Invoke();
         }

@@ -129,6 +129,7 @@ public class TcpNet
             finally
             {
                 Updater.Destroy(lastComponent);
+                heartBeat?.Abort();
                 if (socket != null)
                     socket.Close();
                 socket = null;
@@ -167,10 +168,20 @@ public class TcpNet
             return;
         socket.BeginReceive(buffer, index, buffer.Length - index, 0, result =>
         {
-            var cnt = socket.EndReceive(result);
+            int cnt;
+            try
+            {
+                cnt = ((Socket) result.AsyncState).EndReceive(result);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            if (cnt == 0)
+                return;
             ReadBuffer(buffer, index + cnt, out cnt);
             ReceiveMsgFromServer(cnt);
-        }, buffer);
+        }, socket);
     }
 
     public void ChangeAddrPort(string addr, int port)
@@ -428,7 +439,7 @@ public class TcpNet
             }
         }
 
-        if (i == totalCount - 1)
+        if (i == totalCount)
         {
             len = 0;
             return;

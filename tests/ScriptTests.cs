@@ -109,7 +109,7 @@ public class ScriptTests
         StandIn.HoldKey(KeyCode.Escape, false);
         StandIn.Step();
         TaskHelper.escapeAction = null;
-        Assert.Equal(2, escapes);
+        Assert.Equal(1, escapes);
         Object.Destroy(helper);
     }
 
@@ -127,6 +127,9 @@ public class ScriptTests
         Assert.Same(first, helper.GetAudioSource());
         second.Stop();
         Object.Destroy(helper.gameObject);
+        var next = new GameObject("next scene", typeof(TaskHelper)).GetComponent<TaskHelper>();
+        Assert.Same(next.gameObject, next.GetAudioSource().gameObject);
+        Object.Destroy(next.gameObject);
     }
 
     [Fact]
@@ -211,6 +214,12 @@ public class ScriptTests
         Assert.Same(text, fly.parent.GetChild(0).GetComponent<Text>());
         Assert.True(text.gameObject.activeSelf);
         Assert.Equal("-7", text.text);
+        StandIn.Step(45);
+
+        Object.Destroy(text.gameObject);
+        fly.parent = new GameObject("next scene", typeof(RectTransform)).transform;
+        fly.TextFly("-1", new Color(1, 1, 1));
+        Assert.True(fly.parent.GetChild(0).GetComponent<Text>() != null);
         StandIn.Step(45);
     }
 }

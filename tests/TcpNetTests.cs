@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -140,5 +143,30 @@ public class TcpNetTests : IDisposable
         Assert.Equal(1, received);
         Assert.Equal(0, heartbeats);
         tcp.CloseAll();
+    }
+
+    [Fact]
+    public void AFrameSplitOneByteInIsReadWholeAndAClosingServerEndsTheReads()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var tcp = TcpNet.NewInstance("127.0.0.1", ((IPEndPoint) listener.LocalEndpoint).Port, new GameObject("split").transform);
+        var peer = listener.AcceptSocket();
+        var got = new List<int>();
+        tcp.RegistFunc(5, data => got.Add(5));
+        tcp.RegistFunc(6, data => got.Add(6));
+        peer.Send(new byte[] { 4, 0, 0, 0, 5, 0, 0, 0, 4 });
+        Thread.Sleep(100);
+        peer.Send(new byte[] { 0, 0, 0, 6, 0, 0, 0 });
+        Helpers.StepUntil(() => got.Count == 2);
+        Assert.Equal(new[] { 5, 6 }, got);
+
+        peer.Close();
+        Thread.Sleep(100);
+        var cpu = Process.GetCurrentProcess().TotalProcessorTime;
+        Thread.Sleep(500);
+        Assert.InRange((Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalMilliseconds, 0, 250);
+        tcp.CloseAll();
+        listener.Stop();
     }
 }
