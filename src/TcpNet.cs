@@ -47,10 +47,10 @@ public class TcpNet
     /// 注册服务器回调
     /// </summary>
     /// <param name="msgId">Message identifier.</param>
-    /// <param name="func_">Func.</param>
-    public void RegistFunc(int msgId, Action<byte[]> func_ = null)
+    /// <param name="func">Func.</param>
+    public void RegistFunc(int msgId, Action<byte[]> func = null)
     {
-        invokeFuncPool[msgId] = func_;
+        invokeFuncPool[msgId] = func;
     }
 
     #region 发送本地数据到服务器
@@ -83,7 +83,7 @@ public class TcpNet
     /// <summary>
     /// 强制断开重连
     /// </summary>
-    public void Reconnect(System.Action connted = null)
+    public void Reconnect(System.Action onConnected = null)
     {
         if (socket != null && socket.Connected)
             return;
@@ -93,12 +93,12 @@ public class TcpNet
         heartBeat = new Thread(() =>
         {
             while (true)
-                CheckHearBeat();
+                CheckHeartBeat();
         });
         lastComponent = obj.gameObject.AddComponent<Updater>();
         lastComponent.SetTcp(this);
         OnDisconnected(disEvent);
-        ConnectToServer(connted);
+        ConnectToServer(onConnected);
         heartBeat.IsBackground = true;
         heartBeat.Start();
     }
@@ -148,7 +148,7 @@ public class TcpNet
         tcp.heartBeat = new Thread(() =>
         {
             while (true)
-                tcp.CheckHearBeat();
+                tcp.CheckHeartBeat();
         });
         tcp.heartBeat.IsBackground = true;
         tcp.heartBeat.Start();
@@ -243,7 +243,7 @@ public class TcpNet
     /// <summary>
     /// 给服务器发送心跳
     /// </summary>
-    private void CheckHearBeat()
+    private void CheckHeartBeat()
     {
         Thread.Sleep(15000);
         try
@@ -409,33 +409,33 @@ public class TcpNet
     /// <summary>
     /// 读取buffer数据
     /// </summary>
-    /// <param name="newBuffer">读取的字符数</param>
-    /// <param name="totalCount"></param>
+    /// <param name="newBuffer"></param>
+    /// <param name="totalCount">读取的字符数</param>
     private void ReadBuffer(byte[] newBuffer, int totalCount, out int len)
     {
-        byte[] dataId = new byte[TCPDataLen];
+        byte[] dataLen = new byte[TCPDataLen];
         byte[] msgId = new byte[TCPMsgIdLen];
         var i = 0;
         for (; i < totalCount; i++)
         {
             if (totalCount < i + TCPMsgIdLen + TCPDataLen)
                 break;
-            //fromData id
-            Buffer.BlockCopy(newBuffer, i, dataId, 0, TCPDataLen);
-            var dataIdInt = BytesToIntBigEnd(dataId);
-            if (dataIdInt >= TCPMsgIdLen)
+            //data length
+            Buffer.BlockCopy(newBuffer, i, dataLen, 0, TCPDataLen);
+            var dataLenInt = BytesToIntBigEnd(dataLen);
+            if (dataLenInt >= TCPMsgIdLen)
             {
-                if (totalCount - i - TCPDataLen < dataIdInt)
+                if (totalCount - i - TCPDataLen < dataLenInt)
                     break;
                 Buffer.BlockCopy(newBuffer, i + TCPDataLen, msgId, 0, TCPMsgIdLen);
                 var msgIdInt = BytesToIntBigEnd(msgId);
-                byte[] data = new byte[dataIdInt - TCPMsgIdLen];
+                byte[] data = new byte[dataLenInt - TCPMsgIdLen];
                 Buffer.BlockCopy(newBuffer, TCPMsgIdLen + i + TCPDataLen, data, 0, data.Length);
                 ReceiveData da = ReceiveData.GetOne();
                 da.data = needCode && data != null && data.Length > 0 ? DecryptFromBytes(data, key, iv) : data;
                 da.MsgId = msgIdInt;
                 receiveQueue.Enqueue(da);
-                i = i + dataIdInt + TCPDataLen - 1;
+                i = i + dataLenInt + TCPDataLen - 1;
             }
         }
 
