@@ -11,8 +11,8 @@ public static class PlayerCache
     static Type typeFloatArray = typeof(float[]);
     static Type typeDouble = typeof(double);
     static Type typeDoubleArray = typeof(double[]);
-    static Type typeBytes = typeof(byte);
-    static Type typeBytesArray = typeof(byte[]);
+    static Type typeByte = typeof(byte);
+    static Type typeByteArray = typeof(byte[]);
 
     [Serializable]
     class SaveBean
@@ -51,15 +51,15 @@ public static class PlayerCache
     /// <summary>
     /// 还原本地记录
     /// </summary>
-    /// <returns>The May int.</returns>
+    /// <returns>The stored value.</returns>
     /// <param name="key">Key.</param>
     public static T RestoreInUnity<T>(this string key)
     {
         if (!HasKey(key))
             return default;
         var decode = PlayerPrefs.GetString(key).DecodeJson<SaveBean>();
-        if (decode.Data is T tE)
-            return tE;
+        if (decode.Data is T value)
+            return value;
         var thisType = typeof(T);
         if (thisType == typeInt)
         {
@@ -71,7 +71,7 @@ public static class PlayerCache
             long.TryParse(decode.Data.ToString(), out long a);
             return (T) (object) a;
         }
-        if (thisType == typeBytes)
+        if (thisType == typeByte)
         {
             byte.TryParse(decode.Data.ToString(), out byte a);
             return (T) (object) a;
@@ -94,7 +94,7 @@ public static class PlayerCache
             return (T) (object) decode.Data.ToString().DecodeJson<int[]>();
         if (thisType == typeFloatArray)
             return (T) (object) decode.Data.ToString().DecodeJson<float[]>();
-        if (thisType == typeBytesArray)
+        if (thisType == typeByteArray)
             return (T) (object) Convert.FromBase64String(decode.Data.ToString());
         return default;
     }
