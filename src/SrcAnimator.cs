@@ -83,7 +83,7 @@ public class SrcAnimator : MonoBehaviour
 
     public SrcAnimator SetSpeed(float secFrame)
     {
-        speed = 50 / (float) secFrame;
+        speed = 50 / secFrame;
         return this;
     }
 
@@ -201,9 +201,9 @@ public class SrcAnimator : MonoBehaviour
             timeLine = 0;
 
             setSprite(clips[curFrame]);
-            if (keyFramePool.TryGetValue(curFrame, out EventFrame f2))
+            if (keyFramePool.TryGetValue(curFrame, out EventFrame frameEvent))
             {
-                if (f2.Invoke())
+                if (frameEvent.Invoke())
                 {
                     keyFramePool.Remove(curFrame);
                 }

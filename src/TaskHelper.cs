@@ -140,7 +140,7 @@ public class TaskHelper : MonoBehaviour
                 var curTask = list[i];
                 if (curTask.end)
                 {
-                    roundTask.TryRemove(curTask.uid, out GameTaskCell ta);
+                    roundTask.TryRemove(curTask.uid, out _);
                     continue;
                 }
 
@@ -149,7 +149,7 @@ public class TaskHelper : MonoBehaviour
                 curTask.call(curTask);
                 if (!curTask.roundTask)
                 {
-                    roundTask.TryRemove(curTask.uid, out GameTaskCell ta);
+                    roundTask.TryRemove(curTask.uid, out _);
                     continue;
                 }
 
